@@ -176,11 +176,16 @@ namespace MSFS2024_VIP
                         ISampleProvider sampleProvider = reader.ToSampleProvider();
                         sampleProvider = new VolumeSampleProvider(sampleProvider) { Volume = volume };
                         output.Init(sampleProvider);
+                        // When the sound device fails at once (no DirectSound), the device thread
+                        // can stop before Play marks the output Playing; its stop event then ends
+                        // the wait below.
+                        bool stopped = false;
+                        output.PlaybackStopped += (s, e) => stopped = true;
                         output.Play();
 
                         // Polls every sleepMs until playback ends or Stop changes the state. This
                         // loop is what makes the call blocking.
-                        while (output.PlaybackState == PlaybackState.Playing)
+                        while (!stopped && output.PlaybackState == PlaybackState.Playing)
                             Thread.Sleep(sleepMs);
 
                         UnregisterOutput(output);
@@ -197,9 +202,11 @@ namespace MSFS2024_VIP
                         ISampleProvider sampleProvider = reader.ToSampleProvider();
                         sampleProvider = new VolumeSampleProvider(sampleProvider) { Volume = volume };
                         output.Init(sampleProvider);
+                        bool stopped = false;
+                        output.PlaybackStopped += (s, e) => stopped = true;
                         output.Play();
 
-                        while (output.PlaybackState == PlaybackState.Playing)
+                        while (!stopped && output.PlaybackState == PlaybackState.Playing)
                             Thread.Sleep(sleepMs);
 
                         UnregisterOutput(output);

@@ -205,7 +205,7 @@ public class LicenseControl : UserControl
         return fingerprint.Substring(0, 8) + "..." + fingerprint.Substring(fingerprint.Length - 8);
     }
 
-    private static Label CreateLabel(string text, Font font, Color color, Rectangle bounds)
+    internal static Label CreateLabel(string text, Font font, Color color, Rectangle bounds)
     {
         return new Label
         {

@@ -1196,6 +1196,7 @@ namespace MSFS2024_VIP
             // BoardingStarted is set before the notification and the button update, so both see
             // the cycle as running and the button turns off.
             Program.BoardingStarted = true;
+            Program.FlightCycleArmed = true;
             ServiceTypeHelper.NotifyMissionTypeStateChanged();
             UpdateProgonButtonState();
             // Local time is switched on before the clock and icon are refreshed, so both show the

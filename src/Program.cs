@@ -37,6 +37,14 @@ namespace MSFS2024_VIP
                 DialogueManager = new DialogueManager();
 
                 PhaseManager.PhaseChanged += EventsManager.OnPhaseChanged;
+                // Random events are armed on entering Cruise, after the manager has recorded it.
+                PhaseManager.PhaseChanged += phase =>
+                {
+                    if (phase == FlightPhaseType.Cruise && SettingsManager.Settings.EnableRandomEvents)
+                    {
+                        EventsManager.EnableEvents();
+                    }
+                };
                 // Events raised while FlightCycleArmed is false, for example after a reset, are
                 // dropped without sound.
                 EventsManager.EventTriggered += (ev) =>

@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using FlightMSFS.Logging;
 using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json;
 
