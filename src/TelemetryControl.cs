@@ -38,7 +38,7 @@ public class TelemetryControl : UserControl
         BackColor = Color.Transparent;
 
         var titleFont = new Font("Segoe UI", 16, FontStyle.Bold);
-        var bodyFont = new Font("Segoe UI", 11, FontStyle.Bold);
+        var bodyFont = new Font("Segoe UI", 10, FontStyle.Bold);
         var smallFont = new Font("Segoe UI", 9, FontStyle.Bold);
         var textColor = Color.FromArgb(15, 15, 15);
 
