@@ -1,4 +1,3 @@
-using System;
 using System.Management;
 
 namespace MSFS2024_VIP;

@@ -55,13 +55,20 @@ namespace MSFS2024_VIP
 
         private static void OfferDownload(Form owner, JObject manifest)
         {
-            var answer = MessageBox.Show(owner,
-                "Доступна новая версия " + manifest["version"] + ". Открыть страницу загрузки?",
-                "Обновление",
-                MessageBoxButtons.YesNo,
-                MessageBoxIcon.Information);
-            if (answer == DialogResult.Yes)
-                Process.Start((string)manifest["url"]);
+            try
+            {
+                var answer = MessageBox.Show(owner,
+                    "Доступна новая версия " + manifest["version"] + ". Открыть страницу загрузки?",
+                    "Обновление",
+                    MessageBoxButtons.YesNo,
+                    MessageBoxIcon.Information);
+                if (answer == DialogResult.Yes)
+                    Process.Start((string)manifest["url"]);
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Log("UpdateService", "Update download error: " + ex.Message);
+            }
         }
     }
 }
