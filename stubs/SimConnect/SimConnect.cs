@@ -167,13 +167,17 @@ namespace Microsoft.FlightSimulator.SimConnect
             SIMCONNECT_RECV_SIMOBJECT_DATA packet;
             lock (_sync)
             {
-                if (_replayClock == null || _replayClock.Elapsed.TotalSeconds > _replay.Duration)
+                if (_replayClock == null)
+                    return;
+
+                double seconds = _replayClock.Elapsed.TotalSeconds;
+                if (seconds > _replay.Duration)
                     return;
 
                 packet = new SIMCONNECT_RECV_SIMOBJECT_DATA
                 {
                     dwRequestID = _dataRequestId,
-                    dwData = new[] { BuildStruct(_replayClock.Elapsed.TotalSeconds) }
+                    dwData = new[] { BuildStruct(seconds) }
                 };
             }
 
