@@ -173,22 +173,27 @@ namespace MSFS2024_VIP
                     using (var output = new DirectSoundOut())
                     {
                         RegisterOutput(output);
-                        ISampleProvider sampleProvider = reader.ToSampleProvider();
-                        sampleProvider = new VolumeSampleProvider(sampleProvider) { Volume = volume };
-                        output.Init(sampleProvider);
-                        // When the sound device fails at once (no DirectSound), the device thread
-                        // can stop before Play marks the output Playing; its stop event then ends
-                        // the wait below.
-                        bool stopped = false;
-                        output.PlaybackStopped += (s, e) => stopped = true;
-                        output.Play();
+                        try
+                        {
+                            ISampleProvider sampleProvider = reader.ToSampleProvider();
+                            sampleProvider = new VolumeSampleProvider(sampleProvider) { Volume = volume };
+                            output.Init(sampleProvider);
+                            // When the sound device fails at once (no DirectSound), the device thread
+                            // can stop before Play marks the output Playing; its stop event then ends
+                            // the wait below.
+                            bool stopped = false;
+                            output.PlaybackStopped += (s, e) => stopped = true;
+                            output.Play();
 
-                        // Polls every sleepMs until playback ends or Stop changes the state. This
-                        // loop is what makes the call blocking.
-                        while (!stopped && output.PlaybackState == PlaybackState.Playing)
-                            Thread.Sleep(sleepMs);
-
-                        UnregisterOutput(output);
+                            // Polls every sleepMs until playback ends or Stop changes the state. This
+                            // loop is what makes the call blocking.
+                            while (!stopped && output.PlaybackState == PlaybackState.Playing)
+                                Thread.Sleep(sleepMs);
+                        }
+                        finally
+                        {
+                            UnregisterOutput(output);
+                        }
                     }
                     return;
                 }
@@ -199,17 +204,22 @@ namespace MSFS2024_VIP
                     using (var output = new DirectSoundOut())
                     {
                         RegisterOutput(output);
-                        ISampleProvider sampleProvider = reader.ToSampleProvider();
-                        sampleProvider = new VolumeSampleProvider(sampleProvider) { Volume = volume };
-                        output.Init(sampleProvider);
-                        bool stopped = false;
-                        output.PlaybackStopped += (s, e) => stopped = true;
-                        output.Play();
+                        try
+                        {
+                            ISampleProvider sampleProvider = reader.ToSampleProvider();
+                            sampleProvider = new VolumeSampleProvider(sampleProvider) { Volume = volume };
+                            output.Init(sampleProvider);
+                            bool stopped = false;
+                            output.PlaybackStopped += (s, e) => stopped = true;
+                            output.Play();
 
-                        while (!stopped && output.PlaybackState == PlaybackState.Playing)
-                            Thread.Sleep(sleepMs);
-
-                        UnregisterOutput(output);
+                            while (!stopped && output.PlaybackState == PlaybackState.Playing)
+                                Thread.Sleep(sleepMs);
+                        }
+                        finally
+                        {
+                            UnregisterOutput(output);
+                        }
                     }
                     return;
                 }

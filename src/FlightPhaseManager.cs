@@ -84,6 +84,8 @@ namespace MSFS2024_VIP
         /// </summary>
         private volatile bool _coffeeThoughtsPendingAfterCruiseSound = false;
         private Timer _servBlinkStartTimer = null;
+        private Timer _servNeutralTimer = null;
+        private readonly object _updateLock = new object();
         private DateTime _cruiseStableStart = DateTime.MinValue;
         private double _cruiseReferenceAltitudeFt = 0.0;
         private readonly VipEventManager _vipEventManager = new VipEventManager();
@@ -149,118 +151,123 @@ namespace MSFS2024_VIP
         /// </summary>
         public void Update(AircraftData data)
         {
-            // Задержка старта петли событий после запуска программы
-            if ((DateTime.Now - _programStartTime).TotalSeconds < 8)
+            // Held for the whole sample, so the free-flight leg reset on the evaluation thread
+            // never interleaves with it.
+            lock (_updateLock)
             {
-                return;
-            }
-
-            // Определяем фазу
-            FlightPhaseType newPhase = DetectPhase(data);
-            // PhaseChanged is raised only when the detected phase differs.
-            if (newPhase != CurrentPhase)
-            {
-                CurrentPhase = newPhase;
-                Log("Фаза: " + CurrentPhase);
-                PhaseChanged?.Invoke(CurrentPhase);
-            }
-
-            // Captured only while airborne, so on the first ground sample these still hold the
-            // last in-flight vertical speed and bank. PlayLandingEvaluationForTouchdown rates the
-            // landing from them, and only the reset methods clear them.
-            if (!data.OnGround)
-            {
-                _lastAirborneVs = data.VerticalSpeed;
-                _lastAirborneBank = Math.Abs(data.Bank);
-            }
-
-            // Летим?
-            if (!data.OnGround && data.GroundSpeed > 40)
-                _airborneDetected = true;
-
-            // Only slowing below 20 kt on the ground lifts the suppression set by a free-flight
-            // leg reset. Until then DetectPhase reports Landing at takeoff speeds.
-            if (_takeoffCallsSuppressedUntilTaxiSpeed && data.OnGround && data.GroundSpeed < 20)
-            {
-                _takeoffCallsSuppressedUntilTaxiSpeed = false;
-                Log("Takeoff callouts снова доступны после замедления до рулёжной скорости");
-            }
-
-            CaptureDepartureContext(data);
-
-            // Peak AGL is kept in metres. 2000 ft is 609.6 m, the value HandleLandingCall tests
-            // against.
-            double altM = data.AltitudeAboveGround * 0.3048;
-            if (altM > _maxAglMetersSeen)
-                _maxAglMetersSeen = altM;
-
-            UpdateFlightEventReadiness(data);
-
-            // Arming is one-way until a reset. It needs flight events unlocked, an airborne sample
-            // at -600 fpm or faster, and at least 700 ft below the highest altitude since unlock.
-            // All of that must hold for 6 seconds in a row. Example: peak 12000 ft, now 11250 ft
-            // at -800 fpm for 6 s arms descent.
-            if (!_descentArmed && _hasClimbedEnoughForFlightEvents)
-            {
-                bool descendingFromVisibleAltitude = !data.OnGround &&
-                    data.VerticalSpeed <= DescentArmVsFpm &&
-                    (!double.IsNaN(_maxPlaneAltitudeSinceReadyFt) ? (_maxPlaneAltitudeSinceReadyFt - data.PlaneAltitude) >= DescentArmAltitudeLossFt : false);
-
-                if (descendingFromVisibleAltitude)
+                // Задержка старта петли событий после запуска программы
+                if ((DateTime.Now - _programStartTime).TotalSeconds < 8)
                 {
-                    // The first qualifying sample only stamps the start time, so a later sample is
-                    // needed to confirm. Any failing sample clears the stamp and the 6 seconds
-                    // start over.
-                    if (_descentArmCandidateStart == DateTime.MinValue)
+                    return;
+                }
+
+                // Определяем фазу
+                FlightPhaseType newPhase = DetectPhase(data);
+                // PhaseChanged is raised only when the detected phase differs.
+                if (newPhase != CurrentPhase)
+                {
+                    CurrentPhase = newPhase;
+                    Log("Фаза: " + CurrentPhase);
+                    PhaseChanged?.Invoke(CurrentPhase);
+                }
+
+                // Captured only while airborne, so on the first ground sample these still hold the
+                // last in-flight vertical speed and bank. PlayLandingEvaluationForTouchdown rates the
+                // landing from them, and only the reset methods clear them.
+                if (!data.OnGround)
+                {
+                    _lastAirborneVs = data.VerticalSpeed;
+                    _lastAirborneBank = Math.Abs(data.Bank);
+                }
+
+                // Летим?
+                if (!data.OnGround && data.GroundSpeed > 40)
+                    _airborneDetected = true;
+
+                // Only slowing below 20 kt on the ground lifts the suppression set by a free-flight
+                // leg reset. Until then DetectPhase reports Landing at takeoff speeds.
+                if (_takeoffCallsSuppressedUntilTaxiSpeed && data.OnGround && data.GroundSpeed < 20)
+                {
+                    _takeoffCallsSuppressedUntilTaxiSpeed = false;
+                    Log("Takeoff callouts снова доступны после замедления до рулёжной скорости");
+                }
+
+                CaptureDepartureContext(data);
+
+                // Peak AGL is kept in metres. 2000 ft is 609.6 m, the value HandleLandingCall tests
+                // against.
+                double altM = data.AltitudeAboveGround * 0.3048;
+                if (altM > _maxAglMetersSeen)
+                    _maxAglMetersSeen = altM;
+
+                UpdateFlightEventReadiness(data);
+
+                // Arming is one-way until a reset. It needs flight events unlocked, an airborne sample
+                // at -600 fpm or faster, and at least 700 ft below the highest altitude since unlock.
+                // All of that must hold for 6 seconds in a row. Example: peak 12000 ft, now 11250 ft
+                // at -800 fpm for 6 s arms descent.
+                if (!_descentArmed && _hasClimbedEnoughForFlightEvents)
+                {
+                    bool descendingFromVisibleAltitude = !data.OnGround &&
+                        data.VerticalSpeed <= DescentArmVsFpm &&
+                        (!double.IsNaN(_maxPlaneAltitudeSinceReadyFt) ? (_maxPlaneAltitudeSinceReadyFt - data.PlaneAltitude) >= DescentArmAltitudeLossFt : false);
+
+                    if (descendingFromVisibleAltitude)
                     {
-                        _descentArmCandidateStart = DateTime.Now;
+                        // The first qualifying sample only stamps the start time, so a later sample is
+                        // needed to confirm. Any failing sample clears the stamp and the 6 seconds
+                        // start over.
+                        if (_descentArmCandidateStart == DateTime.MinValue)
+                        {
+                            _descentArmCandidateStart = DateTime.Now;
+                        }
+                        else if ((DateTime.Now - _descentArmCandidateStart).TotalSeconds >= DescentArmConfirmSeconds)
+                        {
+                            _descentArmed = true;
+                            _descentArmCandidateStart = DateTime.MinValue;
+                            Log("РЎРЅРёР¶РµРЅРёРµ Р°РєС‚РёРІРёСЂРѕРІР°РЅРѕ");
+                        }
                     }
-                    else if ((DateTime.Now - _descentArmCandidateStart).TotalSeconds >= DescentArmConfirmSeconds)
+                    else
                     {
-                        _descentArmed = true;
                         _descentArmCandidateStart = DateTime.MinValue;
-                        Log("РЎРЅРёР¶РµРЅРёРµ Р°РєС‚РёРІРёСЂРѕРІР°РЅРѕ");
                     }
                 }
-                else
+
+                // События рейса — только после начала посадки пассажиров.
+                if (Program.BoardingStarted)
                 {
-                    _descentArmCandidateStart = DateTime.MinValue;
+                    HandleTakeoffAndClimbCalls(data);
+                    HandleTaxiWelcome(data);
+
+                    HandleCruiseStable(data);
+
+                    // ===== КАСКАД НА СНИЖЕНИИ =====
+                    HandleDescentCalls(data);
+                    HandleVipDescentServPrompt(data);
+                    HandleFl100Calls(data);
+                    HandleSpeedUpWarning(data);
+
+                    // ===== КАСАНИЕ + ПОСАДКА =====
+                    HandleLandingCall(data);
+                    HandleVipPasoutServPrompt(data);
+                    HandleFreeFlightShutdownAfterLanding(data);
                 }
+
+                // ===== СБРОС =====
+                // Сброс фаз
+                if (CurrentPhase == FlightPhaseType.Preflight && !Program.BoardingStarted)
+                {
+                    // This runs on every sample while the condition holds and posts a coffee-disable
+                    // to the panel each time. No flag from the last flight survives into the next
+                    // boarding.
+                    ResetFlightFlags();
+                }
+
+                // Stored last so this call's handlers compare against the previous sample. It is
+                // updated even when boarding has not started.
+                _previousPlaneAltitudeFt = data.PlaneAltitude;
             }
-
-            // События рейса — только после начала посадки пассажиров.
-            if (Program.BoardingStarted)
-            {
-                HandleTakeoffAndClimbCalls(data);
-                HandleTaxiWelcome(data);
-
-                HandleCruiseStable(data);
-
-                // ===== КАСКАД НА СНИЖЕНИИ =====
-                HandleDescentCalls(data);
-                HandleVipDescentServPrompt(data);
-                HandleFl100Calls(data);
-                HandleSpeedUpWarning(data);
-
-                // ===== КАСАНИЕ + ПОСАДКА =====
-                HandleLandingCall(data);
-                HandleVipPasoutServPrompt(data);
-                HandleFreeFlightShutdownAfterLanding(data);
-            }
-
-            // ===== СБРОС =====
-            // Сброс фаз
-            if (CurrentPhase == FlightPhaseType.Preflight && !Program.BoardingStarted)
-            {
-                // This runs on every sample while the condition holds and posts a coffee-disable
-                // to the panel each time. No flag from the last flight survives into the next
-                // boarding.
-                ResetFlightFlags();
-            }
-
-            // Stored last so this call's handlers compare against the previous sample. It is
-            // updated even when boarding has not started.
-            _previousPlaneAltitudeFt = data.PlaneAltitude;
         }
 
         /// <summary>
@@ -398,15 +405,19 @@ namespace MSFS2024_VIP
         }
 
         /// <summary>
-        /// Checks run in order. Ground cases go first and cover every ground speed. Approach comes
-        /// before Climb/Descent/Cruise, so a descent at 1000 ft AGL or below reports Approach
-        /// without any confirm delay.
+        /// Checks run in order. Ground cases go first and cover every ground speed; after a flight,
+        /// Landing takes the speeds from 2 to 60 kt. Approach comes before Climb/Descent/Cruise,
+        /// so a descent at 1000 ft AGL or below reports Approach without any confirm delay.
         /// </summary>
         private FlightPhaseType DetectPhase(AircraftData d)
         {
             // Preflight: на земле и почти не едет
             if (d.OnGround && d.GroundSpeed < 2)
                 return FlightPhaseType.Preflight;
+
+            // Landing: на земле, медленнее 60 kt после полёта
+            if (d.OnGround && d.GroundSpeed < 60 && _airborneDetected)
+                return FlightPhaseType.Landing;
 
             // Taxi: на земле, быстрее 2 но медленнее 40 kt
             if (d.OnGround && d.GroundSpeed >= 2 && d.GroundSpeed < 40)
@@ -443,10 +454,6 @@ namespace MSFS2024_VIP
                 if (ConfirmPhaseCandidate(Math.Abs(d.VerticalSpeed) <= PhaseCruiseVsEnterFpm, ref _cruisePhaseCandidateStart))
                     return FlightPhaseType.Cruise;
             }
-
-            // Landing: на земле, медленнее 60 kt после полёта
-            if (d.OnGround && d.GroundSpeed < 60 && _airborneDetected)
-                return FlightPhaseType.Landing;
 
             return CurrentPhase; // Не меняем фазу
         }
@@ -825,8 +832,9 @@ namespace MSFS2024_VIP
             Program.DialogueManager.PlayVIPWorkingHeight();
 
             // One-shot after 3000 ms. It returns SERV to neutral on that fixed delay whether or
-            // not playback has finished.
-            new Timer(_ =>
+            // not playback has finished. The field keeps the timer alive until it fires and
+            // disposes itself.
+            _servNeutralTimer = new Timer(_ =>
             {
                 try
                 {
@@ -848,6 +856,10 @@ namespace MSFS2024_VIP
                 catch (Exception ex)
                 {
                     Log("Ошибка возврата SERV в нейтраль: " + ex.Message);
+                }
+                finally
+                {
+                    _servNeutralTimer?.Dispose();
                 }
             }, null, 3000, Timeout.Infinite);
         }
@@ -1346,7 +1358,8 @@ namespace MSFS2024_VIP
                 {
                     string fileName = GetLandingEvaluationFileName(effectiveFpm);
                     Program.DialogueManager.PlayBlockingExternal(fileName, 400);
-                    ResetFreeFlightLegForNextTakeoff();
+                    lock (_updateLock)
+                        ResetFreeFlightLegForNextTakeoff();
                     Log("Свободный полёт: оценка посадки завершена, V1/VR/V3 снова доступны");
                 }
                 catch (Exception ex)

@@ -272,8 +272,8 @@ namespace MSFS2024_VIP
 
         private void OnMissionTypeLockChanged()
         {
-            // The static event can still reach this handler after disposal, and BeginInvoke would
-            // throw then.
+            // A change raised on another thread while Dispose runs can still reach this handler,
+            // and BeginInvoke would throw then.
             if (IsDisposed)
             {
                 return;
@@ -337,6 +337,16 @@ namespace MSFS2024_VIP
         private static bool IsMissionTypeDisabled(string missionType)
         {
             return DisabledMissionTypes.Contains(ServiceTypeHelper.NormalizeMissionType(missionType));
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            // The static event would otherwise keep this control alive and calling back.
+            if (disposing)
+            {
+                ServiceTypeHelper.MissionTypeLockChanged -= OnMissionTypeLockChanged;
+            }
+            base.Dispose(disposing);
         }
     }
 }

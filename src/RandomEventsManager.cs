@@ -108,11 +108,9 @@ namespace MSFS2024_VIP
                 _eventsEnabled = false;
 
                 // Если таймер висит — остановить
-                if (_eventTimer != null)
-                {
-                    _eventTimer.Dispose();
-                    _eventTimer = null;
-                }
+                // Read once: the other thread may clear the field at the same time.
+                _eventTimer?.Dispose();
+                _eventTimer = null;
             }
         }
 
@@ -148,11 +146,8 @@ namespace MSFS2024_VIP
 
                 Log($"Случайное событие: {ev.Name}");
 
-                if (_eventTimer != null)
-                {
-                    _eventTimer.Dispose();
-                    _eventTimer = null;
-                }
+                _eventTimer?.Dispose();
+                _eventTimer = null;
             }
             else
             {
@@ -163,11 +158,8 @@ namespace MSFS2024_VIP
                 _eventsEnabled = false;
                 _eventsTriggered = true;   // лочим — новых попыток НЕ будет
 
-                if (_eventTimer != null)
-                {
-                    _eventTimer.Dispose();
-                    _eventTimer = null;
-                }
+                _eventTimer?.Dispose();
+                _eventTimer = null;
             }
         }
 

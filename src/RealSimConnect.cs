@@ -608,7 +608,8 @@ namespace MSFS2024_VIP
         /// <summary>
         /// Values marked FL, or plain numbers from 10 to 600, are flight levels, so "FL350" and
         /// "350" both give 35000. Numbers above 600 or below 10 are taken as feet, so "35,000"
-        /// gives 35000 and "5" gives 5. Text with no digits gives 0.
+        /// gives 35000 and "5" gives 5. A decimal fraction is dropped, so "12000.000000" gives
+        /// 12000. Text with no digits gives 0.
         /// </summary>
         private static int ParseCruiseAltitudeFeet(string text)
         {
@@ -616,6 +617,9 @@ namespace MSFS2024_VIP
                 return 0;
 
             var upper = text.Trim().ToUpperInvariant();
+            int fraction = upper.IndexOf('.');
+            if (fraction >= 0)
+                upper = upper.Substring(0, fraction);
             int digits;
 
             // Формат "FL350" или "FL 350"
@@ -657,14 +661,19 @@ namespace MSFS2024_VIP
         }
 
         /// <summary>
-        /// Must run when the window receives WM_USER_SIMCONNECT. Errors are swallowed, and it does
-        /// nothing without a session.
+        /// Must run when the window receives WM_USER_SIMCONNECT. A broken link to the simulator
+        /// ends the session, as a quit does; errors of the handlers are swallowed. It does nothing
+        /// without a session.
         /// </summary>
         public static void ReceiveMessages()
         {
             try
             {
                 _simConnect?.ReceiveMessage();
+            }
+            catch (COMException)
+            {
+                Disconnect();
             }
             catch
             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -38,6 +39,11 @@ public class MissionTypeTests : IsolatedTest
 
         Assert.Equal("VIP", SettingsManager.Settings.MissionType);
         Assert.False(File.Exists(SettingsPath));
+
+        // A disposed menu no longer listens to the lock.
+        _menu.Dispose();
+        var listeners = (Delegate)typeof(ServiceTypeHelper).GetField("MissionTypeLockChanged", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+        Assert.DoesNotContain(listeners?.GetInvocationList() ?? new Delegate[0], d => d.Target == _menu);
     }
 
     [Fact]

@@ -105,14 +105,14 @@ public class ScenarioTests : IsolatedTest
     public void VipEventPlaysOneCommanderClipAndStopCancelsIt()
     {
         var manager = new VipEventManager();
-        SetField(manager, "_random", new FixedRandom(50));
+        SetField(manager, "_random", new FixedRandom(400));
         var order = new ConcurrentQueue<string>();
         manager.PlaybackStateChanged += playing => order.Enqueue(playing ? "playing" : "stopped");
         manager.EventPlayed += () => order.Enqueue("played");
 
         manager.Start();
         manager.Stop();
-        Thread.Sleep(300);
+        Thread.Sleep(700);
         Assert.Empty(order);
 
         manager.Start();

@@ -110,6 +110,12 @@ public class SimConnectTests : IsolatedTest
         Assert.Equal("ULLI", RealSimConnect.LastFlightPlan.ArrivalIcao);
         Assert.Equal("27L", RealSimConnect.LastFlightPlan.DepartureRunway);
         Assert.Equal(35000, RealSimConnect.LastFlightPlan.CruiseAltitudeFeet);
+
+        // Saved plans write the altitude with a decimal fraction.
+        Environment.SetEnvironmentVariable("SIMCONNECT_FLIGHTPLAN", WritePlan(ConfigHome, "saved.pln", "12000.000000"));
+        RealSimConnect.RequestFlightPlanRefresh();
+        PumpUntil(() => RealSimConnect.LastFlightPlan.CruiseAltitudeFeet != 35000);
+        Assert.Equal(12000, RealSimConnect.LastFlightPlan.CruiseAltitudeFeet);
     }
 
     [Fact]
