@@ -77,7 +77,7 @@ namespace MSFS2024_VIP
         private bool _freeFlightCloseAfterShutdownArmed = false;
 
         private bool _cruiseStablePlayed = false;
-        private bool _descentAnnouncementPlayed = false;
+        private bool _descentStartConfirmed = false;
         private bool _workingHeightTriggered = false;
         /// <summary>
         /// Volatile because the echelon.ogg playback thread reads it while Update may clear it.
@@ -117,7 +117,7 @@ namespace MSFS2024_VIP
         /// <summary>
         /// -1 and MinValue mean no reference sample since the last reset.
         /// </summary>
-        private double _lastSpeedCheckGroundSpeed = -1.0;
+        private double _lastSpeedCheckSpeed = -1.0;
         private DateTime _lastSpeedCheckTime = DateTime.MinValue;
         private DateTime _lastSpeedUpWarningAt = DateTime.MinValue;
 
@@ -135,7 +135,7 @@ namespace MSFS2024_VIP
         private const double HighElevationDepartureFt = 8500.0;
         private const double DeclinePromptMinAglFt = 2500.0;
         private const double DeclinePromptMaxAglFt = 9000.0;
-        private DateTime _descentCheckPlayedAt = DateTime.MinValue;
+        private DateTime _descentConfirmedAt = DateTime.MinValue;
         private DateTime _vipDescentServPromptAt = DateTime.MinValue;
         private DateTime _vipPasoutPromptAt = DateTime.MinValue;
 
@@ -210,7 +210,7 @@ namespace MSFS2024_VIP
                 {
                     bool descendingFromVisibleAltitude = !data.OnGround &&
                         data.VerticalSpeed <= DescentArmVsFpm &&
-                        (!double.IsNaN(_maxPlaneAltitudeSinceReadyFt) ? (_maxPlaneAltitudeSinceReadyFt - data.PlaneAltitude) >= DescentArmAltitudeLossFt : false);
+                        !double.IsNaN(_maxPlaneAltitudeSinceReadyFt) && (_maxPlaneAltitudeSinceReadyFt - data.PlaneAltitude) >= DescentArmAltitudeLossFt;
 
                     if (descendingFromVisibleAltitude)
                     {
@@ -409,22 +409,22 @@ namespace MSFS2024_VIP
         /// Landing takes the speeds from 2 to 60 kt. Approach comes before Climb/Descent/Cruise,
         /// so a descent at 1000 ft AGL or below reports Approach without any confirm delay.
         /// </summary>
-        private FlightPhaseType DetectPhase(AircraftData d)
+        private FlightPhaseType DetectPhase(AircraftData data)
         {
             // Preflight: на земле и почти не едет
-            if (d.OnGround && d.GroundSpeed < 2)
+            if (data.OnGround && data.GroundSpeed < 2)
                 return FlightPhaseType.Preflight;
 
             // Landing: на земле, медленнее 60 kt после полёта
-            if (d.OnGround && d.GroundSpeed < 60 && _airborneDetected)
+            if (data.OnGround && data.GroundSpeed < 60 && _airborneDetected)
                 return FlightPhaseType.Landing;
 
             // Taxi: на земле, быстрее 2 но медленнее 40 kt
-            if (d.OnGround && d.GroundSpeed >= 2 && d.GroundSpeed < 40)
+            if (data.OnGround && data.GroundSpeed >= 2 && data.GroundSpeed < 40)
                 return FlightPhaseType.Taxi;
 
             // Takeoff: на земле, быстрее порога разгона
-            if (d.OnGround && d.GroundSpeed >= 40)
+            if (data.OnGround && data.GroundSpeed >= 40)
             {
                 // После посадки в свободном полёте держим Landing до замедления до рулёжной скорости,
                 // чтобы разгон не проигрывался заново на пробеге.
@@ -437,21 +437,21 @@ namespace MSFS2024_VIP
             }
 
             // Approach: в воздухе, последние 1000 футов, снижается
-            if (!d.OnGround && d.VerticalSpeed <= -150.0 && d.AltitudeAboveGround <= 1000.0 && d.AltitudeAboveGround > 10.0)
+            if (!data.OnGround && data.VerticalSpeed <= -150.0 && data.AltitudeAboveGround <= 1000.0 && data.AltitudeAboveGround > 10.0)
                 return FlightPhaseType.Approach;
 
             // Climb/Descent/Cruise подтверждаются только после устойчивой вертикальной скорости.
-            if (!d.OnGround && d.AltitudeAboveGround > 1000.0)
+            if (!data.OnGround && data.AltitudeAboveGround > 1000.0)
             {
                 // Each candidate has its own timer and needs 6 seconds of steady vertical speed.
                 // Between 400 and 600 fpm no candidate matches, and the phase stays as it was.
-                if (ConfirmPhaseCandidate(d.VerticalSpeed >= PhaseClimbVsEnterFpm, ref _climbPhaseCandidateStart))
+                if (ConfirmPhaseCandidate(data.VerticalSpeed >= PhaseClimbVsEnterFpm, ref _climbPhaseCandidateStart))
                     return FlightPhaseType.Climb;
 
-                if (ConfirmPhaseCandidate(d.VerticalSpeed <= PhaseDescentVsEnterFpm, ref _descentPhaseCandidateStart))
+                if (ConfirmPhaseCandidate(data.VerticalSpeed <= PhaseDescentVsEnterFpm, ref _descentPhaseCandidateStart))
                     return FlightPhaseType.Descent;
 
-                if (ConfirmPhaseCandidate(Math.Abs(d.VerticalSpeed) <= PhaseCruiseVsEnterFpm, ref _cruisePhaseCandidateStart))
+                if (ConfirmPhaseCandidate(Math.Abs(data.VerticalSpeed) <= PhaseCruiseVsEnterFpm, ref _cruisePhaseCandidateStart))
                     return FlightPhaseType.Cruise;
             }
 
@@ -903,10 +903,10 @@ namespace MSFS2024_VIP
                 data.AltitudeAboveGround <= DeclinePromptMaxAglFt;
 
             // Announcement needs unlocked events, -350 fpm or faster and no more than 9000 ft AGL.
-            if (!_descentAnnouncementPlayed && descendingByVerticalSpeed)
+            if (!_descentStartConfirmed && descendingByVerticalSpeed)
             {
-                _descentAnnouncementPlayed = true;
-                _descentCheckPlayedAt = DateTime.Now;
+                _descentStartConfirmed = true;
+                _descentConfirmedAt = DateTime.Now;
                 // Clearing this stops the echelon.ogg thread from enabling the coffee button once
                 // its playback ends during descent.
                 _coffeeThoughtsPendingAfterCruiseSound = false;
@@ -998,11 +998,11 @@ namespace MSFS2024_VIP
             if (_vipDescentAnnouncePlayed)
                 return;
 
-            if (!_descentAnnouncementPlayed)
+            if (!_descentStartConfirmed)
                 return;
 
             // Ждём подтверждения начала снижения.
-            if (_descentCheckPlayedAt == DateTime.MinValue)
+            if (_descentConfirmedAt == DateTime.MinValue)
                 return;
 
             // Once the wait is active, altitude and vertical speed are no longer checked. Only
@@ -1010,7 +1010,7 @@ namespace MSFS2024_VIP
             if (!_vipDescentServPromptActive)
             {
                 // Пауза 12 секунд после начала снижения.
-                if ((DateTime.Now - _descentCheckPlayedAt).TotalSeconds < 12)
+                if ((DateTime.Now - _descentConfirmedAt).TotalSeconds < 12)
                     return;
 
                 // Только на снижении в диапазоне высот 2500–9000 ft AGL.
@@ -1157,22 +1157,22 @@ namespace MSFS2024_VIP
             if (!_hasClimbedEnoughForFlightEvents)
                 return;
 
-            double plane = data.PlaneAltitude;
+            double planeAltitudeFt = data.PlaneAltitude;
             // Fires only on an upward crossing between two consecutive samples, e.g. 8850 → 8920
             // ft. After a reset the previous altitude is NaN, so the first sample can never count
             // as a crossing.
-            bool crossedFromLow = !double.IsNaN(_previousPlaneAltitudeFt) && _previousPlaneAltitudeFt < 8900.0 && plane >= 8900.0;
+            bool crossedFromLow = !double.IsNaN(_previousPlaneAltitudeFt) && _previousPlaneAltitudeFt < 8900.0 && planeAltitudeFt >= 8900.0;
 
-            if (!_goFl100Played && crossedFromLow && data.VerticalSpeed > CruiseAltitudeToleranceFt)
+            if (!_goFl100Played && crossedFromLow && data.VerticalSpeed > 500.0)
             {
                 _goFl100Played = true;
                 Program.DialogueManager.PlayGoFl100();
-                Log("Диалог: go FL100, пересечение 8900 ft на наборе. Alt " + _previousPlaneAltitudeFt.ToString("0") + "->" + plane.ToString("0") + " ft, VS=" + data.VerticalSpeed.ToString("0"));
+                Log("Диалог: go FL100, пересечение 8900 ft на наборе. Alt " + _previousPlaneAltitudeFt.ToString("0") + "->" + planeAltitudeFt.ToString("0") + " ft, VS=" + data.VerticalSpeed.ToString("0"));
             }
 
             // The down call requires the up call in the same cycle, armed descent, faster than
             // -250 fpm, at or below 11000 ft MSL, and above 2500 ft AGL.
-            if (!_downFl100Played && _goFl100Played && _descentArmed && data.VerticalSpeed < -250.0 && plane <= 11000.0 && data.AltitudeAboveGround > DeclinePromptMinAglFt)
+            if (!_downFl100Played && _goFl100Played && _descentArmed && data.VerticalSpeed < -250.0 && planeAltitudeFt <= 11000.0 && data.AltitudeAboveGround > DeclinePromptMinAglFt)
             {
                 _downFl100Played = true;
                 Program.DialogueManager.PlayDownFl100();
@@ -1197,7 +1197,7 @@ namespace MSFS2024_VIP
             if (_lastSpeedCheckTime == DateTime.MinValue)
             {
                 _lastSpeedCheckTime = now;
-                _lastSpeedCheckGroundSpeed = GetSpeedForSpeedUpCheck(data);
+                _lastSpeedCheckSpeed = GetSpeedForSpeedUpCheck(data);
                 return;
             }
 
@@ -1206,13 +1206,13 @@ namespace MSFS2024_VIP
             if (elapsedSeconds < SpeedUpDropCheckIntervalSeconds)
                 return;
 
-            double previousSpeed = _lastSpeedCheckGroundSpeed;
+            double previousSpeed = _lastSpeedCheckSpeed;
             double currentSpeed = GetSpeedForSpeedUpCheck(data);
 
             // Stored before the ground and altitude gates, so the check interval keeps advancing
             // when no warning can fire.
             _lastSpeedCheckTime = now;
-            _lastSpeedCheckGroundSpeed = currentSpeed;
+            _lastSpeedCheckSpeed = currentSpeed;
 
             if (previousSpeed < 0.0)
                 return;
@@ -1227,7 +1227,7 @@ namespace MSFS2024_VIP
             // Zero speed is excluded, so a missing reading does not count as slow.
             bool isSlowBelow100 = currentSpeed > 0.0 && currentSpeed <= SpeedUpLowSpeedKt;
 
-            bool isFastDescent =
+            bool isLosingSpeedInClimb =
                 data.VerticalSpeed > SpeedUpMinPositiveVsFpm &&
                 currentSpeed <= 180.0 &&
                 totalDropKt >= SpeedUpMinTotalDropKt &&
@@ -1236,7 +1236,7 @@ namespace MSFS2024_VIP
             // At most one warning per 40 seconds; a reset allows the next one at once.
             bool cooldownPassed = _lastSpeedUpWarningAt == DateTime.MinValue || (now - _lastSpeedUpWarningAt).TotalSeconds >= SpeedUpCooldownSeconds;
 
-            if (cooldownPassed && (isSlowBelow100 || isFastDescent))
+            if (cooldownPassed && (isSlowBelow100 || isLosingSpeedInClimb))
             {
                 _lastSpeedUpWarningAt = now;
                 Program.DialogueManager.PlaySpeedUpWarning();
@@ -1447,7 +1447,7 @@ namespace MSFS2024_VIP
             _cruiseStablePlayed = false;
             _cruiseStableStart = DateTime.MinValue;
             _cruiseReferenceAltitudeFt = 0.0;
-            _descentAnnouncementPlayed = false;
+            _descentStartConfirmed = false;
             _workingHeightTriggered = false;
             _coffeeThoughtsPendingAfterCruiseSound = false;
             SetCoffeeThoughtsEnabled(false, false);
@@ -1459,7 +1459,7 @@ namespace MSFS2024_VIP
             _descentArmCandidateStart = DateTime.MinValue;
             _lastAirborneVs = 0.0;
             _lastAirborneBank = 0.0;
-            _lastSpeedCheckGroundSpeed = -1.0;
+            _lastSpeedCheckSpeed = -1.0;
             _lastSpeedCheckTime = DateTime.MinValue;
             _lastSpeedUpWarningAt = DateTime.MinValue;
 
@@ -1548,10 +1548,10 @@ namespace MSFS2024_VIP
             _cruiseStablePlayed = false;
             _cruiseStableStart = DateTime.MinValue;
             _cruiseReferenceAltitudeFt = 0.0;
-            _descentAnnouncementPlayed = false;
+            _descentStartConfirmed = false;
             _vipDescentAnnouncePlayed = false;
             _vipDescentServPromptActive = false;
-            _descentCheckPlayedAt = DateTime.MinValue;
+            _descentConfirmedAt = DateTime.MinValue;
             _vipDescentServPromptAt = DateTime.MinValue;
             _vipPasoutPromptActive = false;
             _vipPasoutPlayed = false;
@@ -1571,7 +1571,7 @@ namespace MSFS2024_VIP
             _descentArmCandidateStart = DateTime.MinValue;
             _lastAirborneVs = 0.0;
             _lastAirborneBank = 0.0;
-            _lastSpeedCheckGroundSpeed = -1.0;
+            _lastSpeedCheckSpeed = -1.0;
             _lastSpeedCheckTime = DateTime.MinValue;
             _lastSpeedUpWarningAt = DateTime.MinValue;
         }
