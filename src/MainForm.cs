@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
@@ -416,7 +417,7 @@ namespace MSFS2024_VIP
             double secondsOfDay = data.ZuluTimeSeconds;
             if (_showAirportLocalTime)
             {
-                double localSeconds = TryGetLocalSeconds(data);
+                double localSeconds = GetLocalSeconds(data);
                 // A negative local time means it is not available, so the Zulu time stays on
                 // display.
                 if (localSeconds >= 0) secondsOfDay = localSeconds;
@@ -425,7 +426,7 @@ namespace MSFS2024_VIP
         }
 
         // Использует уже распарсленное значение из AircraftData — парсинг выполняется в RealSimConnect
-        private double TryGetLocalSeconds(AircraftData data)
+        private double GetLocalSeconds(AircraftData data)
         {
             return data.LocalTimeSeconds;
         }
@@ -457,20 +458,20 @@ namespace MSFS2024_VIP
             WindowState = FormWindowState.Minimized;
         }
 
-        private void SetIconImage(PictureBox pb, string fileName)
+        private void SetIconImage(PictureBox pictureBox, string fileName)
         {
             // The old image is detached before loading and disposed after, so the box never paints
             // a disposed image. If loading fails, the box is left with no image.
-            Image oldImage = pb.Image;
-            pb.Image = null;
+            Image oldImage = pictureBox.Image;
+            pictureBox.Image = null;
             try
             {
-                pb.Image = AppAssetService.LoadPngImage(fileName);
+                pictureBox.Image = AppAssetService.LoadPngImage(fileName);
             }
             catch
             {
             }
-            pb.BackColor = Color.Transparent;
+            pictureBox.BackColor = Color.Transparent;
             if (oldImage != null) oldImage.Dispose();
         }
 
@@ -542,8 +543,8 @@ namespace MSFS2024_VIP
             // Waits at most about 1.2 s, in 50 ms steps, for the connection to report as open.
             // DoEvents pumps messages so the connection state can change while this blocks the UI
             // thread.
-            Stopwatch timer = Stopwatch.StartNew();
-            while (timer.ElapsedMilliseconds < 1200)
+            Stopwatch stopwatch = Stopwatch.StartNew();
+            while (stopwatch.ElapsedMilliseconds < 1200)
             {
                 RealSimConnect.ReceiveMessages();
                 Application.DoEvents();
@@ -1224,9 +1225,9 @@ namespace MSFS2024_VIP
             }
             QueueFlightPlanRefreshAfterProgon();
             AppStateLogger.AppendSnapshot("start_cycle",
-                new System.Collections.Generic.KeyValuePair<string, string>("volume", SettingsManager.Settings.Volume.ToString()),
-                new System.Collections.Generic.KeyValuePair<string, string>("mission_type", ServiceTypeHelper.NormalizeMissionType(SettingsManager.Settings.MissionType)),
-                new System.Collections.Generic.KeyValuePair<string, string>("flight_plan", RealSimConnect.LastFlightPlan.DepartureIcao + "-" + RealSimConnect.LastFlightPlan.ArrivalIcao));
+                new KeyValuePair<string, string>("volume", SettingsManager.Settings.Volume.ToString()),
+                new KeyValuePair<string, string>("mission_type", ServiceTypeHelper.NormalizeMissionType(SettingsManager.Settings.MissionType)),
+                new KeyValuePair<string, string>("flight_plan", RealSimConnect.LastFlightPlan.DepartureIcao + "-" + RealSimConnect.LastFlightPlan.ArrivalIcao));
             return true;
         }
 
@@ -1417,10 +1418,6 @@ namespace MSFS2024_VIP
                 if (shutdownExitTimer != null)
                 {
                     shutdownExitTimer.Dispose();
-                }
-                if (uiStateTimer != null)
-                {
-                    uiStateTimer.Dispose();
                 }
                 // The static event handlers are removed before disconnecting, so no update reaches
                 // this form once it is disposed.
