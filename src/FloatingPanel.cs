@@ -15,7 +15,7 @@ namespace MSFS2024_VIP
     {
         private PictureBox btnOK;
         private PictureBox btnSERV;
-        private PictureBox btnCoffe;
+        private PictureBox btnCoffee;
         private PictureBox btnRem;
 
         private System.Windows.Forms.Timer blinkTimer;
@@ -115,19 +115,19 @@ namespace MSFS2024_VIP
             SetButtonImage(btnSERV, "SERV0.jpg");
             this.Controls.Add(btnSERV);
 
-            btnCoffe = new PictureBox();
-            btnCoffe.Size = new Size(39, 34);
-            btnCoffe.Location = new Point(btnSERV.Right - 1, y);
-            btnCoffe.SizeMode = PictureBoxSizeMode.StretchImage;
-            btnCoffe.Cursor = Cursors.Hand;
-            btnCoffe.BackColor = Color.Transparent;
-            btnCoffe.Click += BtnCoffe_Click;
-            SetButtonImage(btnCoffe, "Coffe.jpg");
-            this.Controls.Add(btnCoffe);
+            btnCoffee = new PictureBox();
+            btnCoffee.Size = new Size(39, 34);
+            btnCoffee.Location = new Point(btnSERV.Right - 1, y);
+            btnCoffee.SizeMode = PictureBoxSizeMode.StretchImage;
+            btnCoffee.Cursor = Cursors.Hand;
+            btnCoffee.BackColor = Color.Transparent;
+            btnCoffee.Click += BtnCoffee_Click;
+            SetButtonImage(btnCoffee, "Coffe.jpg");
+            this.Controls.Add(btnCoffee);
 
             btnRem = new PictureBox();
             btnRem.Size = new Size(39, 34);
-            btnRem.Location = new Point(btnCoffe.Right - 1, y);
+            btnRem.Location = new Point(btnCoffee.Right - 1, y);
             btnRem.SizeMode = PictureBoxSizeMode.StretchImage;
             btnRem.Cursor = Cursors.Hand;
             btnRem.BackColor = Color.Transparent;
@@ -1008,7 +1008,7 @@ namespace MSFS2024_VIP
             boardingCompleted = false;
             coffeeThoughtsEnabled = false;
             coffeeThoughtPlaying = false;
-            SetButtonImage(btnCoffe, "Coffe.jpg");
+            SetButtonImage(btnCoffee, "Coffe.jpg");
 
             if (playOkSwitch)
             {
@@ -1082,7 +1082,7 @@ namespace MSFS2024_VIP
             Log("Свободный полёт: окно подготовлено без проверки ЛА и SERV-сценария");
         }
 
-        private void BtnCoffe_Click(object sender, EventArgs e)
+        private void BtnCoffee_Click(object sender, EventArgs e)
         {
             if (!UiClickGuard.TryAcceptTabletClick())
             {
@@ -1182,7 +1182,7 @@ namespace MSFS2024_VIP
             // and with thoughts disabled the plain Coffe.jpg is shown.
             if (!coffeeThoughtPlaying)
             {
-                SetButtonImage(btnCoffe, "Coffe.jpg");
+                SetButtonImage(btnCoffee, "Coffe.jpg");
                 PlaySwitchSound();
             }
         }
@@ -1259,13 +1259,13 @@ namespace MSFS2024_VIP
             // Во время звука ИИ-мысли кнопка должна быть зелёной независимо от панели.
             if (coffeeThoughtPlaying)
             {
-                SetButtonImage(btnCoffe, "CoffeGreen.jpg");
+                SetButtonImage(btnCoffee, "CoffeGreen.jpg");
                 return;
             }
 
             if (coffeeVipEventPlaying)
             {
-                SetButtonImage(btnCoffe, "Coffe.jpg");
+                SetButtonImage(btnCoffee, "Coffe.jpg");
                 return;
             }
 
@@ -1273,18 +1273,18 @@ namespace MSFS2024_VIP
             {
                 if (!coffeeVipEventPlaying)
                 {
-                    SetButtonImage(btnCoffe, "Coffe.jpg");
+                    SetButtonImage(btnCoffee, "Coffe.jpg");
                 }
                 return;
             }
 
             if (coffeeThoughtsEnabled)
             {
-                SetButtonImage(btnCoffe, "CoffeOn.jpg");
+                SetButtonImage(btnCoffee, "CoffeOn.jpg");
                 return;
             }
 
-            SetButtonImage(btnCoffe, "Coffe.jpg");
+            SetButtonImage(btnCoffee, "Coffe.jpg");
         }
 
         private void StartCoffeeThoughtSequence()
@@ -1292,7 +1292,7 @@ namespace MSFS2024_VIP
             // Set on the UI thread before the worker starts, so a second click arriving in between
             // is rejected.
             coffeeThoughtPlaying = true;
-            SetButtonImage(btnCoffe, "CoffeGreen.jpg");
+            SetButtonImage(btnCoffee, "CoffeGreen.jpg");
 
             Thread t = new Thread(() =>
             {
@@ -1542,10 +1542,7 @@ namespace MSFS2024_VIP
                 // screen position gives the new top-left. For example, a grab at (30,10) with the
                 // cursor at screen (1700,40) moves the form to (1670,30). Presses on the picture
                 // buttons go to those child controls and do not start a drag.
-                mouseOffset = new Point(
-                    -e.X,
-                    -e.Y
-                );
+                mouseOffset = new Point(-e.X, -e.Y);
             }
 
             base.OnMouseDown(e);
@@ -1555,15 +1552,7 @@ namespace MSFS2024_VIP
         {
             if (isDragging)
             {
-                Point currentScreenPos =
-                    PointToScreen(
-                        new Point(
-                            e.X,
-                            e.Y
-                        )
-                    );
-
-                Point newLocation = currentScreenPos;
+                Point newLocation = PointToScreen(new Point(e.X, e.Y));
                 newLocation.Offset(mouseOffset);
 
                 this.Location = newLocation;
