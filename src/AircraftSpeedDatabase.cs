@@ -29,7 +29,7 @@ namespace MSFS2024_VIP
                 if (!CalloutsEnabled)
                     return "";
 
-                var parts = new System.Collections.Generic.List<string>();
+                var parts = new List<string>();
                 if (V1 != null) parts.Add("V1 " + FormatRange(V1));
                 if (VR != null) parts.Add("VR " + FormatRange(VR));
                 // SafeClimb is shown only when V2 is missing, and it uses the same label.
@@ -200,7 +200,7 @@ namespace MSFS2024_VIP
             if (!(token is JArray array) || array.Count == 0)
                 return null;
 
-            var values = new System.Collections.Generic.List<int>();
+            var values = new List<int>();
             foreach (var item in array)
             {
                 // Elements that are not integers are skipped. If none parse, the key counts as

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 using Newtonsoft.Json;
 
 namespace MSFS2024_VIP

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using Path = System.IO.Path;
 
 namespace MSFS2024_VIP
 {

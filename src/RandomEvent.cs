@@ -1,8 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using Microsoft.FlightSimulator.SimConnect;
-using Newtonsoft.Json;
 
 namespace MSFS2024_VIP
 {
