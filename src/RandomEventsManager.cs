@@ -16,7 +16,7 @@ namespace MSFS2024_VIP
         private FlightPhaseType _currentPhase;
 
         // Ссылка на генератор случайных чисел
-        private Random _rnd = new Random();
+        private Random _random = new Random();
 
         // Флаг разрешения на запуск событий (для круиза)
         private bool _eventsEnabled;
@@ -73,10 +73,10 @@ namespace MSFS2024_VIP
 
             _eventsEnabled = true;
 
-            Log($"Случайные события активированы");
+            Log("Случайные события активированы");
 
             // Запускаем таймер со случайной начальной задержкой
-            int initialDelay = _rnd.Next(10000, 30000); // 10–30 сек
+            int initialDelay = _random.Next(10000, 30000); // 10–30 сек
 
             // This is a one-shot timer with period Infinite and a delay of 10000–29999 ms, since
             // the upper bound is exclusive. The callback runs on a thread-pool thread, so
@@ -133,9 +133,9 @@ namespace MSFS2024_VIP
 
             // Example: each event has a 0.5 chance of being picked, times 0.40, which gives 0.20
             // each and 0.40 in total.
-            var ev = allowed[_rnd.Next(allowed.Count)];
+            var ev = allowed[_random.Next(allowed.Count)];
 
-            if (_rnd.NextDouble() < ev.Probability)
+            if (_random.NextDouble() < ev.Probability)
             {
                 // Both flags are set before the handlers run, so a call to EnableEvents from
                 // inside a handler returns early.

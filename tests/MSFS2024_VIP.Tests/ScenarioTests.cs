@@ -41,7 +41,7 @@ public class ScenarioTests : IsolatedTest
     public void RandomEventRollsOnceAndOnlyInCruise()
     {
         var manager = new RandomEventsManager();
-        SetField(manager, "_rnd", new FixedRandom(50));
+        SetField(manager, "_random", new FixedRandom(50));
         var triggered = new ConcurrentQueue<RandomEvent>();
         manager.EventTriggered += triggered.Enqueue;
 
@@ -67,7 +67,7 @@ public class ScenarioTests : IsolatedTest
     public void LeavingCruiseCancelsAPendingRoll()
     {
         var manager = new RandomEventsManager();
-        SetField(manager, "_rnd", new FixedRandom(400));
+        SetField(manager, "_random", new FixedRandom(400));
         var triggered = new ConcurrentQueue<RandomEvent>();
         manager.EventTriggered += triggered.Enqueue;
 
