@@ -23,7 +23,7 @@ namespace MSFS2024_VIP
         private static int _packetsAfterConnect = 0;
         private static DateTime _lastPacketAtUtc = DateTime.MinValue;
 
-        // Enhanced Zulu time detection
+        // Zulu time detection
         private static double _lastZuluTime = -1;
         private static bool _hasZuluTime = false;
         private static int _zuluConfirmCount = 0;
@@ -83,7 +83,7 @@ namespace MSFS2024_VIP
         public static AircraftData LastData { get; private set; } = new AircraftData();
         public static FlightPlanData LastFlightPlan { get; private set; } = new FlightPlanData();
 
-        // Simulator state enumeration for better state management
+        // Simulator state
         public enum SimState
         {
             NoConnection,      // SimConnect not connected
@@ -617,13 +617,13 @@ namespace MSFS2024_VIP
                 return 0;
 
             var upper = text.Trim().ToUpperInvariant();
-            int fraction = upper.IndexOf('.');
-            if (fraction >= 0)
-                upper = upper.Substring(0, fraction);
+            int dotIndex = upper.IndexOf('.');
+            if (dotIndex >= 0)
+                upper = upper.Substring(0, dotIndex);
             int digits;
 
             // Формат "FL350" или "FL 350"
-            if (upper.StartsWith("FL") || upper.Contains("FL"))
+            if (upper.Contains("FL"))
             {
                 digits = ExtractDigits(upper);
                 if (digits <= 0)
