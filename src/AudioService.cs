@@ -170,57 +170,14 @@ namespace MSFS2024_VIP
                 if (ext == ".wav" || ext == ".mp3")
                 {
                     using (var reader = new AudioFileReader(fullPath))
-                    using (var output = new DirectSoundOut())
-                    {
-                        RegisterOutput(output);
-                        try
-                        {
-                            ISampleProvider sampleProvider = reader.ToSampleProvider();
-                            sampleProvider = new VolumeSampleProvider(sampleProvider) { Volume = volume };
-                            output.Init(sampleProvider);
-                            // When the sound device fails at once (no DirectSound), the device thread
-                            // can stop before Play marks the output Playing; its stop event then ends
-                            // the wait below.
-                            bool stopped = false;
-                            output.PlaybackStopped += (s, e) => stopped = true;
-                            output.Play();
-
-                            // Polls every sleepMs until playback ends or Stop changes the state. This
-                            // loop is what makes the call blocking.
-                            while (!stopped && output.PlaybackState == PlaybackState.Playing)
-                                Thread.Sleep(sleepMs);
-                        }
-                        finally
-                        {
-                            UnregisterOutput(output);
-                        }
-                    }
+                        PlayToEnd(reader, volume, sleepMs);
                     return;
                 }
 
                 if (ext == ".ogg")
                 {
                     using (var reader = new VorbisWaveReader(fullPath))
-                    using (var output = new DirectSoundOut())
-                    {
-                        RegisterOutput(output);
-                        try
-                        {
-                            ISampleProvider sampleProvider = reader.ToSampleProvider();
-                            sampleProvider = new VolumeSampleProvider(sampleProvider) { Volume = volume };
-                            output.Init(sampleProvider);
-                            bool stopped = false;
-                            output.PlaybackStopped += (s, e) => stopped = true;
-                            output.Play();
-
-                            while (!stopped && output.PlaybackState == PlaybackState.Playing)
-                                Thread.Sleep(sleepMs);
-                        }
-                        finally
-                        {
-                            UnregisterOutput(output);
-                        }
-                    }
+                        PlayToEnd(reader, volume, sleepMs);
                     return;
                 }
             }
@@ -228,6 +185,35 @@ namespace MSFS2024_VIP
             {
                 lock (_audioLock)
                     _activePlaybackCount = Math.Max(0, _activePlaybackCount - 1);
+            }
+        }
+
+        private static void PlayToEnd(IWaveProvider reader, float volume, int sleepMs)
+        {
+            using (var output = new DirectSoundOut())
+            {
+                RegisterOutput(output);
+                try
+                {
+                    ISampleProvider sampleProvider = reader.ToSampleProvider();
+                    sampleProvider = new VolumeSampleProvider(sampleProvider) { Volume = volume };
+                    output.Init(sampleProvider);
+                    // When the sound device fails at once (no DirectSound), the device thread can
+                    // stop before Play marks the output Playing; its stop event then ends the wait
+                    // below.
+                    bool stopped = false;
+                    output.PlaybackStopped += (s, e) => stopped = true;
+                    output.Play();
+
+                    // Polls every sleepMs until playback ends or Stop changes the state. This loop
+                    // is what makes the call blocking.
+                    while (!stopped && output.PlaybackState == PlaybackState.Playing)
+                        Thread.Sleep(sleepMs);
+                }
+                finally
+                {
+                    UnregisterOutput(output);
+                }
             }
         }
 
